@@ -1,0 +1,3 @@
+namespace Service.Models;
+
+public record UploadItem(string Barcode, string FilePath);
