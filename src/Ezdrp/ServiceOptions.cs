@@ -32,7 +32,7 @@ namespace Service.Ezdrp
 						continue;
 
 					var user = new EzdrpUser(data[0], data[1]);
-					if(!_users.Contains(user))
+					if(!_users.Any(x => x.Computer == user.Computer && x.Login == user.Login))
 						_users.Add(user);
 				}
 
