@@ -25,9 +25,9 @@ build() {
 }
 
 start_stub() {
-  local ip_names
-  ip_names=$(printf 'DNS:%s,' "${names[@]}")
-  certificate $stub_dir/certs "$stub_host" "${ip_names%,}"
+  local san
+  san=$(printf 'DNS:%s,' "${names[@]}")
+  certificate $stub_dir/certs "$stub_host" "${san%,}"
   for name in "${names[@]}"; do
     grep -q "^127.0.0.1 $name\$" /etc/hosts || echo "127.0.0.1 $name" >>/etc/hosts
   done

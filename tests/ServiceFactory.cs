@@ -36,7 +36,7 @@ public class ServiceFactory : WebApplicationFactory<Program>, ILogEventSink {
     builder.UseContentRoot(AppContext.BaseDirectory);
     builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings));
     builder.ConfigureTestServices(services => {
-      services.AddSerilog(new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(this).CreateLogger());
+      services.AddSerilog(new LoggerConfiguration().WriteTo.Sink(this).CreateLogger());
       foreach (var hosted in services.Where(x => Without.Contains(x.ImplementationType)).ToList())
         services.Remove(hosted);
     });
