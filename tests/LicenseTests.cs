@@ -1,5 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Service.License;
 
 namespace Service.Tests;
@@ -8,9 +6,10 @@ public class LicenseTests {
   [Fact]
   public async Task StartWithoutLicenseLogsRefusalAndStops() {
     using var factory = new ServiceFactory { Without = [] };
-    var lifetime = factory.Services.GetRequiredService<IHostApplicationLifetime>();
+    // The host may stop and be disposed before the factory hands its services over.
+    try { _ = factory.Services; } catch (ObjectDisposedException) { }
 
-    await ServiceFactory.WaitFor(() => lifetime.ApplicationStopping.IsCancellationRequested);
+    await ServiceFactory.WaitFor(() => factory.Logs.Any(x => x.Contains("LicenseService is stopping")));
     Assert.Contains(factory.Logs, x => x.Contains("License not found"));
   }
 
