@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Service.Ezdrp;
+using Service.Services;
 
 namespace Service.Tests;
 
@@ -47,6 +48,20 @@ public class SendTests {
 
     await ServiceFactory.WaitFor(() => !Directory.Exists(jobDir));
     Assert.Equal([7, 8], File.ReadAllBytes(Attached(barcode, barcode + ".pdf")));
+  }
+
+  [Fact]
+  public async Task JobStoppedWithTheServiceLeavesItsFilesForTheNextStart() {
+    using var factory = new ServiceFactory { Without = [typeof(LicenseService), typeof(SendService)] };
+    var form = new MultipartFormDataContent { { new ByteArrayContent([1]), $"files[{NewBarcode()}]", "scan.pdf" } };
+    await factory.CreateClient("pc1", "jan").PostAsync("/app/upload", form);
+    var job = await factory.Services.GetRequiredService<ISendQueue>().Get(CancellationToken.None);
+
+    // The sender runs its job with the token that the service's stop cancels.
+    await job(new CancellationToken(true));
+
+    var jobDir = Directory.GetDirectories(Path.Combine(factory.UploadPath, "pc1", "jan")).Single();
+    Assert.Single(Directory.GetFiles(jobDir));
   }
 
   [Fact]

@@ -106,7 +106,7 @@ public class SendQueue : ISendQueue {
     _logger.LogInformation("[{guid}] Job has been started", job.Id);
     try {
       var pravo = await _client.GetAccessToken();
-      await Parallel.ForEachAsync(job.Items, async (item, _) => {
+      await Parallel.ForEachAsync(job.Items, ct, async (item, _) => {
         try {
           var upload = await _client.UploadTokenPobierz();
           var result = await _client.UploadFile(upload, item.FilePath);
