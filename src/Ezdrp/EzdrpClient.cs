@@ -102,7 +102,7 @@ namespace Service.Ezdrp
             _logger.LogDebug("Connecting to {baseUrl}, Uid {uid}", url, uid);
 
             var restOptions = new RestClientOptions(url);
-            var restClient = new RestClient(restOptions);
+            using var restClient = new RestClient(restOptions);
             var request = new RestRequest("/connect/token");
             // The form fields come from the options and depend on uid. Each one becomes a form
             // parameter of the token POST.
@@ -134,7 +134,7 @@ namespace Service.Ezdrp
         /// <returns> String token path</returns>
         public async ValueTask<string> UploadTokenPobierz()
         {
-            var client = await GetClient(GetBaseUrl(UrlApi));
+            using var client = await GetClient(GetBaseUrl(UrlApi));
             var request = new RestRequest("/ezdrp/integrator/v1/upload-token/pobierz");
             // The workstation id is sent as the "sid" header. Fetching it may need its own request
             // first.
@@ -158,7 +158,7 @@ namespace Service.Ezdrp
                 return _token.Sid;
             }
 
-            var client = await GetClient(GetBaseUrl(UrlApi));
+            using var client = await GetClient(GetBaseUrl(UrlApi));
             var request = new RestRequest("/ezdrp/integrator/v1/uzytkownik/pobierz");
             var response = await client.PostAsync(request);
             var content = ParseResponse(response);
@@ -192,7 +192,7 @@ namespace Service.Ezdrp
                     throw new ArgumentException("Missing file to upload", nameof(filePath), new FileNotFoundException(filePath));
                 }
 
-                var client = await GetClient(GetBaseUrl(UrlFile));
+                using var client = await GetClient(GetBaseUrl(UrlFile));
                 var request = new RestRequest("/api/Upload/file-upload");
                 request.AddHeader("ftoken", uploadToken);
                 request.AddFile("files", filePath);
@@ -227,7 +227,7 @@ namespace Service.Ezdrp
         /// </summary>
         public async ValueTask<bool> DokumentSkanAktualizuj(string kodKreskowy, FileUpload fileUpload)
         {
-            var client = await GetClient(GetBaseUrl(UrlApi));
+            using var client = await GetClient(GetBaseUrl(UrlApi));
 
             var request = new RestRequest("/ezdrp/integrator/v1/dokument-skan/aktualizuj");
             var item = new DokumentKoduKreskowego
