@@ -37,17 +37,21 @@ public class SendTests {
   }
 
   [Fact]
-  public async Task JobLeftInUploadFolderIsSentAtStart() {
+  public async Task JobsLeftInUploadFolderAreSentAtStart() {
     var uploadPath = Directory.CreateTempSubdirectory("upload").FullName;
-    var jobDir = Directory.CreateDirectory(Path.Combine(uploadPath, "pc2", "anna", "2026_01_02_03_04_05")).FullName;
-    var barcode = NewBarcode();
-    File.WriteAllBytes(Path.Combine(jobDir, barcode + ".pdf"), [7, 8]);
+    var userDir = Path.Combine(uploadPath, "pc2", "anna");
+    // One job more than the queue holds.
+    var barcodes = Enumerable.Range(0, 21).Select(_ => NewBarcode()).ToList();
+    for (var i = 0; i < barcodes.Count; i++) {
+      var jobDir = Directory.CreateDirectory(Path.Combine(userDir, $"2026_01_02_03_04_{i:00}")).FullName;
+      File.WriteAllBytes(Path.Combine(jobDir, barcodes[i] + ".pdf"), [7, 8]);
+    }
     using var factory = new ServiceFactory(uploadPath);
 
     _ = factory.Services;
 
-    await ServiceFactory.WaitFor(() => !Directory.Exists(jobDir));
-    Assert.Equal([7, 8], File.ReadAllBytes(Attached(barcode, barcode + ".pdf")));
+    await ServiceFactory.WaitFor(() => !Directory.EnumerateDirectories(userDir).Any());
+    Assert.All(barcodes, x => Assert.Equal([7, 8], File.ReadAllBytes(Attached(x, x + ".pdf"))));
   }
 
   [Fact]

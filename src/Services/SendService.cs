@@ -13,7 +13,7 @@ public class SendService : BackgroundService {
   protected override async Task ExecuteAsync(CancellationToken token) {
     if (!token.IsCancellationRequested) {
       _logger.LogInformation("SendService is running.");
-      await _queue.Reload(token);
+      _ = _queue.Reload(token);
       while (!token.IsCancellationRequested) {
         var workItem = await _queue.Get(token);
         try {
