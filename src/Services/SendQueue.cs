@@ -39,8 +39,8 @@ public class SendQueue : ISendQueue {
     _logger = logger;
     _options = options.Value;
     _client = client;
-    var options1 = new BoundedChannelOptions(20) { FullMode = BoundedChannelFullMode.Wait };
-    _queue = Channel.CreateBounded<Func<CancellationToken, ValueTask>>(options1);
+    _queue = Channel.CreateBounded<Func<CancellationToken, ValueTask>>(
+        new BoundedChannelOptions(20) { FullMode = BoundedChannelFullMode.Wait });
   }
 
   private async ValueTask Add(Func<CancellationToken, ValueTask> workItem) {
@@ -67,8 +67,7 @@ public class SendQueue : ISendQueue {
   /// Pobierz zadanie z kolejki
   /// </summary>
   public async ValueTask<Func<CancellationToken, ValueTask>> Get(CancellationToken cancellationToken) {
-    var workItem = await _queue.Reader.ReadAsync(cancellationToken);
-    return workItem;
+    return await _queue.Reader.ReadAsync(cancellationToken);
   }
 
   /// <summary>
@@ -105,7 +104,7 @@ public class SendQueue : ISendQueue {
   private async ValueTask SendToApi(UploadJob job, CancellationToken ct) {
     _logger.LogInformation("[{guid}] Job has been started", job.Id);
     try {
-      var pravo = await _client.GetAccessToken();
+      await _client.GetAccessToken();
       await Parallel.ForEachAsync(job.Items, ct, async (item, _) => {
         try {
           var upload = await _client.UploadTokenPobierz();
