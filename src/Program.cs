@@ -68,11 +68,11 @@ public class Program {
       builder.Configuration.AddJsonFile("service.json", false, true);
       builder.Services
              .AddOptions<ServiceOptions>()
-             .Bind(builder.Configuration.GetSection("Config"))
+             .Bind(builder.Configuration.GetSection(ServiceOptions.Section))
              .ValidateDataAnnotations()
              .ValidateOnStart();
       builder.WebHost.UseKestrel(serverOptions => {
-        var port = builder.Configuration.GetSection("Config").GetValue<int>("Port");
+        var port = builder.Configuration.GetSection(ServiceOptions.Section).GetValue<int>("Port");
         serverOptions.ListenAnyIP(
             port,
             listenOptions => {
