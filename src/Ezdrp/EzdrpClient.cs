@@ -135,7 +135,7 @@ namespace Service.Ezdrp
         public async ValueTask<string> UploadTokenPobierz()
         {
             using var client = await GetClient(GetBaseUrl(UrlApi));
-            var request = new RestRequest("/ezdrp/integrator/v1/upload-token/pobierz");
+            var request = new RestRequest(PrefixIntegratorV1 + "/upload-token/pobierz");
             // The workstation id is sent as the "sid" header. Fetching it may need its own request
             // first.
             request.AddHeader("sid", await UzytkownikPobierz());
@@ -159,7 +159,7 @@ namespace Service.Ezdrp
             }
 
             using var client = await GetClient(GetBaseUrl(UrlApi));
-            var request = new RestRequest("/ezdrp/integrator/v1/uzytkownik/pobierz");
+            var request = new RestRequest(PrefixIntegratorV1 + "/uzytkownik/pobierz");
             var response = await client.PostAsync(request);
             var content = ParseResponse(response);
 
@@ -229,7 +229,7 @@ namespace Service.Ezdrp
         {
             using var client = await GetClient(GetBaseUrl(UrlApi));
 
-            var request = new RestRequest("/ezdrp/integrator/v1/dokument-skan/aktualizuj");
+            var request = new RestRequest(PrefixIntegratorV1 + "/dokument-skan/aktualizuj");
             var item = new DokumentKoduKreskowego
             {
                 KodKreskowy = kodKreskowy,
