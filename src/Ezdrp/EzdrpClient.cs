@@ -29,7 +29,7 @@ namespace Service.Ezdrp
         /// Initializes a new instance of the <see cref="EzdrpClient"/>.
         /// </summary>
         /// <param name="logger">The logger instance to use.</param>
-        /// <param name="connection">The E-Recepta/EDM connection configuration.</param>
+        /// <param name="connection">The EZD RP connection configuration.</param>
         public EzdrpClient(ILogger<EzdrpClient> logger, IOptions<ServiceOptions> connection)
         {
             this._connection = connection.Value;
@@ -86,7 +86,7 @@ namespace Service.Ezdrp
         }
 
         /// <summary>
-        /// Does the connection process to authenticate with the E-Recepta/EDM endpoint using clientId/clientSecret.
+        /// Does the connection process to authenticate with the EZD RP endpoint using clientId/clientSecret.
         /// </summary>
         /// <param name="uid">The UID including by SSO or token endpoint.</param>
         /// <returns>The usable JWT content token.</returns>
@@ -177,7 +177,7 @@ namespace Service.Ezdrp
         }
 
         /// <summary>
-        /// Uploads a file to the E-Recepta/EDM file storage and return it's status.
+        /// Uploads a file to the EZD RP file storage and return it's status.
         /// </summary>
         /// <param name="filePath">The file path.</param>
         /// <returns>The uploaded file info.</returns>
