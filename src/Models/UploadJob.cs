@@ -18,6 +18,6 @@ public class UploadJob {
       var files = Directory.GetFiles(UploadDir);
       if (files.Length == 0)
         Directory.Delete(UploadDir, true);
-    } catch (Exception exception) { }
+    } catch (Exception) { }
   }
 }
